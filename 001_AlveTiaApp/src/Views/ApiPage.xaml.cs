@@ -1,0 +1,15 @@
+using AlveTia.App.ViewModels;
+
+namespace AlveTia.App.Views;
+
+public partial class ApiPage : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// The view model is supplied by the caller and becomes the binding source.
+    /// </summary>
+    public ApiPage(ApiViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+    }
+}

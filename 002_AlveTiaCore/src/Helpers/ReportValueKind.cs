@@ -1,0 +1,23 @@
+namespace AlveTia.Core.Helpers;
+
+/// <summary>
+/// Determines how a report result value should be rendered.
+/// <see cref="Text"/> is the default.
+/// </summary>
+public enum ReportValueKind
+{
+    /// <summary>Plain text. Not interpreted as a number.</summary>
+    Text,
+
+    /// <summary>A numeric value.</summary>
+    Number,
+
+    /// <summary>A monetary amount.</summary>
+    Currency,
+
+    /// <summary>A ratio rendered as a percentage.</summary>
+    Percent,
+
+    /// <summary>A calendar date.</summary>
+    Date,
+}

@@ -1,0 +1,8 @@
+using AlveTia.Core.Models;
+
+namespace AlveTia.Core.Interfaces;
+
+public interface IExportService
+{
+    Task GenerateCsvAsync(ExportRequest request);
+}

@@ -1,0 +1,9 @@
+namespace AlveTia.Core.Models;
+
+public enum MaintenanceScope
+{
+    Site,
+    Zone,
+    Device,
+    MiningPool
+}

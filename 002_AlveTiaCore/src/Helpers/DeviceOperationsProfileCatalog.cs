@@ -221,3 +221,14 @@ public static class DeviceOperationsProfileCatalog
         }
     }
 }
+
+/// <summary>
+/// A named polling preset: the interval and the operations profile it writes into a device's
+/// driver config.
+/// </summary>
+public sealed record DeviceOperationsProfileTemplate(
+    string Key,
+    string Name,
+    string Description,
+    int PollIntervalSeconds,
+    string OperationsProfile);

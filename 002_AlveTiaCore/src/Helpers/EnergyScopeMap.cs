@@ -157,3 +157,9 @@ public sealed class EnergyScopeMap
         return merged.Distinct().ToList();
     }
 }
+
+/// <summary>A zone and its parent, as the scope map reads the hierarchy.</summary>
+public sealed record EnergyZoneNode(int ZoneId, int? ParentZoneId);
+
+/// <summary>A metered device and the zone it sits in, if any.</summary>
+public sealed record EnergyDeviceNode(int DeviceId, int? ZoneId);

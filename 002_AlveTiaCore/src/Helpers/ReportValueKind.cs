@@ -21,3 +21,12 @@ public enum ReportValueKind
     /// <summary>A calendar date.</summary>
     Date,
 }
+
+/// <summary>
+/// A report cell read by ReportValueParser: its kind, the parsed number or date, and the original
+/// text.
+/// </summary>
+public sealed record ReportValue(ReportValueKind Kind, double Number, DateTime Date, string Text)
+{
+    public static ReportValue AsText(string text) => new(ReportValueKind.Text, 0, default, text);
+}

@@ -133,3 +133,12 @@ public sealed class SiteClock
         return TimeZoneInfo.ConvertTimeToUtc(local, _timeZone);
     }
 }
+
+/// <summary>
+/// One UTC window of a site-local day; shorter than an hour only where a clock shift is not a
+/// whole hour.
+/// </summary>
+public sealed record EnergyHourWindow(DateTime StartUtc, DateTime EndUtc, DateOnly LocalDate, int LocalHour)
+{
+    public int Minutes => (int)Math.Round((EndUtc - StartUtc).TotalMinutes);
+}

@@ -8,5 +8,7 @@ public enum AsicMinerConnectionState
     Unknown,
     Online,
     Missing,
-    Lost
+    Lost,
+    Error,
+    Active = Online
 }

@@ -8,5 +8,7 @@ public enum CloudRestoreMode
     SettingsOnly,
     SettingsAndRecentData,
     SettingsAndAllHistory,
-    FullDatabase
+    FullDatabase,
+    SettingsAndRecentMetrics = SettingsAndRecentData,
+    SettingsAndAllRecordedHistory = SettingsAndAllHistory
 }

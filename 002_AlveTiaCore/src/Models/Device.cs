@@ -11,12 +11,56 @@ public enum DeviceType
     MqttSensor,
     RestApi,
     GigaAir,
-    GigaHydro
+    GigaHydro,
+    HttpPdu,
+    SmartPacFan,
+    InternalMonitoringBoard,
+    GigaPlug,
+    GigaHive,
+    Modbus = ModbusMeter,
+    Gigaair = GigaAir
 }
 
 public enum PduControlAction
 {
     On,
     Off,
-    Cycle
+    Cycle,
+    TurnOn = On,
+    TurnOff = Off
+}
+
+/// <summary>
+/// A metered device (meter, PDU, sensor or container) polled by its driver and placed in a zone.
+/// </summary>
+public class Device
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string IpAddress { get; set; } = string.Empty;
+    public bool Enabled { get; set; } = true;
+    public DeviceType DeviceType { get; set; }
+    /// <summary>Driver-specific settings as JSON text.</summary>
+    public string DriverConfig { get; set; } = string.Empty;
+    public double? PowerFactorOverride { get; set; }
+    /// <summary>When the driver last read the device successfully.</summary>
+    public DateTime? LastSuccess { get; set; }
+    /// <summary>Address of the device on an outside bus or controller, with its channel there.</summary>
+    public string? ExternalId { get; set; }
+    public int Channel { get; set; }
+    public int? ZoneId { get; set; }
+    public Zone? Zone { get; set; }
+    public int? ContainerId { get; set; }
+}
+
+/// <summary>One outlet of a PDU as its driver reads it.</summary>
+public class PduOutlet
+{
+    public int Index { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public bool IsOn { get; set; }
+    public double CurrentAmps { get; set; }
+    public double PowerWatts { get; set; }
+    public double EnergyKwh { get; set; }
+    public double PowerFactor { get; set; }
 }

@@ -21,5 +21,41 @@ public enum EnergyBackfillSources
 {
     LocalHistory = 1,
     CloudArchive = 2,
-    All = LocalHistory | CloudArchive
+    All = LocalHistory | CloudArchive,
+    Local = LocalHistory,
+    Cloud = CloudArchive,
+    Archive = CloudArchive
+}
+
+/// <summary>Rows written for a day, and periods left alone because they hold better data.</summary>
+public sealed record EnergyAggregationOutcome(int RowsWritten, int ProtectedPeriods);
+
+/// <summary>Local dates to rebuild, and from which sources.</summary>
+public class EnergyBackfillRequest
+{
+    public DateOnly StartLocalDate { get; set; }
+    public DateOnly EndLocalDate { get; set; }
+    public EnergyBackfillSources Sources { get; set; } = EnergyBackfillSources.All;
+    /// <summary>Rebuilds days that already have rollups too.</summary>
+    public bool Overwrite { get; set; }
+}
+
+public class EnergyBackfillResult
+{
+    public int DaysProcessed { get; set; }
+    public int DaysSkipped { get; set; }
+    public int DaysFromArchive { get; set; }
+    public int RowsWritten { get; set; }
+    public int ProtectedPeriods { get; set; }
+    public bool IsPartial { get; set; }
+    public string? WarningMessage { get; set; }
+}
+
+public class EnergyBackfillProgress
+{
+    public DateOnly CurrentDate { get; set; }
+    public int DaysCompleted { get; set; }
+    public int TotalDays { get; set; }
+    public int RowsWritten { get; set; }
+    public string Status { get; set; } = string.Empty;
 }

@@ -5,5 +5,6 @@ public enum MaintenanceScope
     Site,
     Zone,
     Device,
-    MiningPool
+    MiningPool,
+    Pool = MiningPool
 }

@@ -10,7 +10,9 @@ public enum OperationsLogCategory
     Device,
     Mining,
     Restore,
-    Settings
+    Settings,
+    Alerts = Alert,
+    MiningPool = Mining
 }
 
 /// <summary>
@@ -21,7 +23,9 @@ public enum OperationsLogPriority
     Low,
     Normal,
     High,
-    Critical
+    Critical,
+    Info = Normal,
+    Warning = High
 }
 
 /// <summary>
@@ -36,5 +40,7 @@ public enum OperationsLogScope
     Alert,
     MaintenanceWindow,
     MiningPool,
-    Operations
+    Operations,
+    /// <summary>Several targets at once, such as a selection of devices.</summary>
+    Multiple
 }

@@ -9,5 +9,8 @@ public enum RestoreStatus
     InProgress,
     Completed,
     Skipped,
-    Failed
+    Failed,
+    Cancelled,
+    Waiting = InProgress,
+    Restoring = InProgress
 }

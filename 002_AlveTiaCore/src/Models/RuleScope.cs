@@ -5,13 +5,16 @@ public enum RuleScope
     Site,
     Zone,
     Device,
-    MiningPool
+    MiningPool,
+    Pool = MiningPool
 }
 
 public enum RuleComparison
 {
     Above,
-    Below
+    Below,
+    GreaterThanOrEqual,
+    LessThanOrEqual
 }
 
 /// <summary>
@@ -27,5 +30,8 @@ public enum AlertType
     StepwiseDrop,
     BreakevenAlert,
     EfficiencyAlert,
-    DeadMiner
+    DeadMiner,
+    HighPower = Power,
+    MiningLowHashrate = LowHashrate,
+    MiningEfficiencyWarning = EfficiencyAlert
 }

@@ -4,7 +4,9 @@ public enum UsagePeriodGrain
 {
     Daily,
     Weekly,
-    Monthly
+    Monthly,
+    Week = Weekly,
+    Month = Monthly
 }
 
 /// <summary>
@@ -28,5 +30,7 @@ public enum UsageCostMode
 {
     None,
     Flat,
-    PriceWeighted
+    PriceWeighted,
+    Grid = PriceWeighted,
+    RecordedPrices = PriceWeighted
 }

@@ -13,3 +13,17 @@ public interface IReportDocumentWriter
 
     byte[] Render(ReportDocument document);
 }
+
+/// <summary>
+/// The spreadsheet writer: one summary sheet and one sheet per report table.
+/// </summary>
+public interface IXlsxReportWriter : IReportDocumentWriter
+{
+}
+
+/// <summary>
+/// The PDF writer: the report laid out on printable pages.
+/// </summary>
+public interface IPdfReportWriter : IReportDocumentWriter
+{
+}

@@ -64,3 +64,16 @@ public class PduOutlet
     public double EnergyKwh { get; set; }
     public double PowerFactor { get; set; }
 }
+
+/// <summary>
+/// The operator's settings for one PDU outlet; essential outlets are never switched off by
+/// curtailment.
+/// </summary>
+public class PduOutletConfig
+{
+    public int Id { get; set; }
+    public int DeviceId { get; set; }
+    public int OutletIndex { get; set; }
+    public string CustomName { get; set; } = string.Empty;
+    public bool IsEssential { get; set; }
+}

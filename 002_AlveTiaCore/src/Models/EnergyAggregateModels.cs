@@ -59,3 +59,35 @@ public class EnergyBackfillProgress
     public int RowsWritten { get; set; }
     public string Status { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// Energy of one scope (site, zone or device) over one site-local hour or day. A scope, grain and
+/// period start identify a row.
+/// </summary>
+public class EnergyRollup
+{
+    public int Id { get; set; }
+    public EnergyGrain Grain { get; set; }
+    public EnergyScopeKind ScopeKind { get; set; }
+    /// <summary>Zone or device id; 0 for the site.</summary>
+    public int ScopeId { get; set; }
+    public int? ParentZoneId { get; set; }
+    public DateTime PeriodStartUtc { get; set; }
+    public DateTime PeriodEndUtc { get; set; }
+    public DateOnly LocalDate { get; set; }
+    /// <summary>Site-local hour of an hourly row; null for a day.</summary>
+    public int? LocalHour { get; set; }
+    public double WhMeasured { get; set; }
+    public double WhEstimated { get; set; }
+    public double WhTotal { get; set; }
+    public double WattsAvg { get; set; }
+    public double WattsMin { get; set; }
+    public double WattsPeak { get; set; }
+    public DateTime? PeakAtUtc { get; set; }
+    public int CoverageMinutes { get; set; }
+    public int ExpectedMinutes { get; set; }
+    public PowerSourceKind SourceKind { get; set; }
+    public double? AvgPriceUsdPerMwh { get; set; }
+    public double? CostUsdActual { get; set; }
+    public DateTime AggregatedAtUtc { get; set; }
+}

@@ -84,3 +84,12 @@ public class NegativePriceEvent
     public double TotalWatts { get; set; }
     public decimal GridEarnings { get; set; }
 }
+
+/// <summary>An environment reading (such as an aisle temperature) for a zone.</summary>
+public class EnvironmentalSample
+{
+    public int Id { get; set; }
+    public int ZoneId { get; set; }
+    public DateTime Timestamp { get; set; }
+    public double? Temperature { get; set; }
+}

@@ -41,13 +41,13 @@ public sealed class EnergyBackfillService : IEnergyBackfillService
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<TalraRaDbContext>();
 
-        // Only Day rows with the Total scope mark a day as present. Other grains or scopes on that
+        // Only Day rows with the Site scope mark a day as present. Other grains or scopes on that
         // date leave it listed as missing.
         var existingDates = (await db.EnergyRollups
             .AsNoTracking()
             .Where(e =>
-                e.Grain == EnergyRollupGrain.Day &&
-                e.ScopeKind == EnergyRollupScopeKind.Total &&
+                e.Grain == EnergyGrain.Day &&
+                e.ScopeKind == EnergyScopeKind.Site &&
                 e.LocalDate >= startLocalDate &&
                 e.LocalDate <= endLocalDate)
             .Select(e => e.LocalDate)
@@ -202,8 +202,8 @@ public sealed class EnergyBackfillService : IEnergyBackfillService
 
         return await db.EnergyRollups
             .AsNoTracking()
-            .Where(e => e.Grain == EnergyRollupGrain.Day &&
-                        e.ScopeKind == EnergyRollupScopeKind.Total &&
+            .Where(e => e.Grain == EnergyGrain.Day &&
+                        e.ScopeKind == EnergyScopeKind.Site &&
                         e.LocalDate >= startLocalDate &&
                         e.LocalDate <= endLocalDate)
             .Select(e => e.LocalDate)

@@ -62,14 +62,14 @@ public sealed class EnergyUsageService : IEnergyUsageService
         return SiteClock.FromId(settings?.TimeZoneId);
     }
 
-    public async Task<(DateOnly Earliest, DateOnly Latest)?> GetAvailableRangeAsync(
+    public async Task<(DateOnly StartLocalDate, DateOnly EndLocalDate)?> GetAvailableRangeAsync(
         CancellationToken cancellationToken = default)
     {
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<TalraRaDbContext>();
         // Both the enum and the column are cast to int so the comparison is done on the stored
         // integer value.
-        var query = db.EnergyRollups.AsNoTracking().Where(e => (int)e.Grain == (int)RollupGrain.Day);
+        var query = db.EnergyRollups.AsNoTracking().Where(e => (int)e.Grain == (int)EnergyGrain.Day);
         // With no day rollups at all, the result is null rather than a range of default dates.
         if (!await query.AnyAsync(cancellationToken))
         {
@@ -272,7 +272,7 @@ public sealed class EnergyUsageService : IEnergyUsageService
         var endDate = query.HourlyProfileDate ?? query.EndLocalDate;
 
         var rawRows = await db.EnergyRollups.AsNoTracking()
-            .Where(e => (int)e.Grain == (int)RollupGrain.Hour
+            .Where(e => (int)e.Grain == (int)EnergyGrain.Hour
                         && (int)e.ScopeKind == (int)query.ScopeKind
                         && e.LocalDate >= startDate
                         && e.LocalDate <= endDate)
@@ -580,7 +580,7 @@ public sealed class EnergyUsageService : IEnergyUsageService
         CancellationToken cancellationToken)
     {
         return await db.EnergyRollups.AsNoTracking()
-            .Where(e => (int)e.Grain == (int)RollupGrain.Day
+            .Where(e => (int)e.Grain == (int)EnergyGrain.Day
                         && e.LocalDate >= startLocalDate
                         && e.LocalDate <= endLocalDate)
             .Select(e => new DayRow(

@@ -61,6 +61,32 @@ public class SiteSettings
     public string BackupFrequency { get; set; } = "Daily";
     public int BackupRetentionCount { get; set; } = 10;
 
+    // Notification channels, cloud storage and secrets. Columns ending in Encrypted hold values
+    // protected by IAppSecretsService.Protect; empty means the built-in default applies.
+    public string WeatherApiKeyEncrypted { get; set; } = string.Empty;
+    public string MqttUser { get; set; } = string.Empty;
+    public string MqttPasswordEncrypted { get; set; } = string.Empty;
+    public string WebhookUrlEncrypted { get; set; } = string.Empty;
+    public string DiscordWebhookUrlEncrypted { get; set; } = string.Empty;
+    public bool EmailEnabled { get; set; }
+    public string EmailSmtpServer { get; set; } = string.Empty;
+    public int EmailPort { get; set; } = 587;
+    public string EmailUser { get; set; } = string.Empty;
+    public string EmailPasswordEncrypted { get; set; } = string.Empty;
+    public string EmailFromAddress { get; set; } = string.Empty;
+    public string EmailToAddress { get; set; } = string.Empty;
+    public bool TelegramEnabled { get; set; }
+    public string TelegramBotTokenEncrypted { get; set; } = string.Empty;
+    public string TelegramChatId { get; set; } = string.Empty;
+    public string TelegramMessageThreadId { get; set; } = string.Empty;
+    public bool PushoverEnabled { get; set; }
+    public string PushoverApiTokenEncrypted { get; set; } = string.Empty;
+    public string PushoverUserKeyEncrypted { get; set; } = string.Empty;
+    public string CloudServiceUrl { get; set; } = string.Empty;
+    public string CloudBucketName { get; set; } = string.Empty;
+    public string CloudAccessKeyEncrypted { get; set; } = string.Empty;
+    public string CloudSecretKeyEncrypted { get; set; } = string.Empty;
+
     public bool EnvironmentMonitoringEnabled { get; set; }
     /// <summary>Names of the devices that read the hot and cold aisle temperatures.</summary>
     public string? HotAisleDeviceName { get; set; }

@@ -266,9 +266,4 @@ public class EnergyServicesTests : IDisposable
             .OfType<PdfDictionary>()
             .Select(content => Encoding.Latin1.GetString(content.Stream.UnfilteredValue)));
     }
-
-    private sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) => report(value);
-    }
 }

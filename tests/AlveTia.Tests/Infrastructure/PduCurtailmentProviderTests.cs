@@ -62,9 +62,4 @@ public class PduCurtailmentProviderTests : IDisposable
 
         public Task<List<PduOutlet>> GetOutletsAsync(Device device) => throw new NotSupportedException();
     }
-
-    private sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) => report(value);
-    }
 }

@@ -79,16 +79,4 @@ public class SettingsAndSecretsTests : IDisposable
         Assert.Equal(secrets.HashSecret("key"), secrets.HashSecret("key"));
         Assert.NotEqual(secrets.HashSecret("key"), secrets.HashSecret("Key"));
     }
-
-    /// <summary>Stands in for DPAPI, which is absent here: a reversible marking, never plain text.</summary>
-    private sealed class ReversibleProtector : ISecretProtector
-    {
-        public string Protect(string plainText)
-            => string.IsNullOrEmpty(plainText) ? string.Empty : "test:" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(plainText));
-
-        public string Unprotect(string protectedText)
-            => protectedText.StartsWith("test:", StringComparison.Ordinal)
-                ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(protectedText[5..]))
-                : string.Empty;
-    }
 }

@@ -13,11 +13,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using AlveTia.Core.Interfaces;
-using AlveTia.Core.Miners;
 using AlveTia.Core.Models;
 using AlveTia.Core.Models.Api;
-using AlveTia.Core.Security;
-using AlveTia.Infrastructure.Controllers;
 using AlveTia.Infrastructure.Data;
 
 namespace AlveTia.Infrastructure.Services
@@ -82,14 +79,14 @@ namespace AlveTia.Infrastructure.Services
             {
                 int total = history.Count;
                 int curtailed = history.Count(d => d.Value > threshold);
-                uptimePct = (double)curtailed / total * 100.0;
+                uptimePct = (double)(total - curtailed) / total * 100.0;
 
                 double totalMins = (history.Last().Timestamp - history.First().Timestamp).TotalMinutes;
                 // A history whose first and last timestamps are under a minute apart, for example
                 // a single sample, is spread over a full day of 1440 minutes.
                 if (totalMins < 1) totalMins = 1440;
 
-                double activeMins = totalMins * curtailed / total;
+                double activeMins = totalMins * (total - curtailed) / total;
                 double curtailedMins = totalMins - activeMins;
 
                 var actSpan = TimeSpan.FromMinutes(activeMins);

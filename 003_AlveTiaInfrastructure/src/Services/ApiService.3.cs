@@ -195,7 +195,7 @@ public partial class ApiService : IHostedService
             GigaAirWeatherAutomation = MapGigaAirWeatherAutomation(
                 gigaAirWeatherSettings,
                 weatherService.IsEnabled,
-                devices.Count(d => d.Enabled && d.DeviceType == DeviceType.AutominerScrypt))
+                devices.Count(d => d.Enabled && d.DeviceType == DeviceType.GigaAir))
         };
 
         return overview;

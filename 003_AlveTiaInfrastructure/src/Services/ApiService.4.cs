@@ -21,25 +21,13 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using MQTTnet.Packets;
-using MQTTnet.Protocol;
-using MQTTnet.Server;
-using MQTTnet;
 using ClosedXML.Excel;
 using AlveTia.Core.Interfaces;
 using AlveTia.Core.Models;
-using AlveTia.Core.Models.SubPoolAccounts;
-using AlveTia.Core.Models.BraiinsApi;
 using AlveTia.Core.Models.Api;
 using AlveTia.Core.Models.Obnefen;
-using AlveTia.Core.Models.HiveApi;
-using AlveTia.Core.Models.AntminerApi;
-using AlveTia.Core.Services;
-using AlveTia.Core.Settings;
 using AlveTia.Infrastructure.Data;
-using AlveTia.Core.ModbusLibrary.Modbus;
 
-using NModbus;
 
 using QuestPDF;
 using QuestPDF.Fluent;
@@ -249,7 +237,7 @@ namespace AlveTia.Infrastructure.Services
             // gives 75.0. When the maximum is not positive, load is 0 and the UI shows "Not
             // Configured", which also avoids dividing by zero.
             var loadPercent = maxPowerWatts > 0 ? (siteWatts / maxPowerWatts) * 100d : 0d;
-            var onlineWorkers = workers.Where(worker => worker.Status == WorkerStatus.online).ToList();
+            var onlineWorkers = workers.Where(worker => worker.Status == WorkerStatus.Online).ToList();
 
             // Only root zones are ordered here; sub-zones are reached through each root. A
             // DisplayOrder of zero or less sorts after every positive order. Ties fall back to

@@ -5,10 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using AlveTia.Core.Interfaces;
 using AlveTia.Core.Models;
 using AlveTia.Core.Models.Obnefen;
-using AlveTia.Core.Models.Matter;
-using AlveTia.Core.Models.Tapo;
 using AlveTia.Infrastructure.Data;
-using AlveTia.Infrastructure.DeviceIntegrations.Matter;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -92,7 +89,7 @@ public partial class ApiService : IHostedService
             .Where(pool => pool.Enabled)
             .ToListAsync();
         var enabledPoolCount = miningPools.Count;
-        var onlinePoolCount = miningPools.Count(pool => pool.ConnectionState == AsicMinerConnectionState.Online);
+        var onlinePoolCount = miningPools.Count(IsPoolOnline);
         var fleetPoolHashrateThs = miningPools.Sum(pool => pool.LastHashrate);
         var fleetMinerHashrateThs = miners
             .Where(miner => miner.ConnectionState == AsicMinerConnectionState.Online)

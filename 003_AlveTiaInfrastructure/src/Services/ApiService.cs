@@ -111,9 +111,10 @@ public partial class ApiService : IHostedService
             .Where(miner => miner.ConnectionState == AsicMinerConnectionState.Online)
             .Sum(miner => miner.Wattage ?? 0d);
         var credentialProfiles = BuildCredentialProfileNames(asicSettings);
+        var lostCount = miners.Count(miner => miner.ConnectionState is AsicMinerConnectionState.Lost or AsicMinerConnectionState.Missing);
         var fleetMeta = BuildLocalMinersFleetMeta(
             onlineCount,
-            errorCount,
+            lostCount,
             recentErrorCount,
             hiddenMinerCount,
             refreshSeconds);

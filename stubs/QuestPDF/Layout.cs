@@ -205,12 +205,9 @@ namespace QuestPDF
             => canvas.Graphics.DrawLine(new XPen(Canvas.Color(Color), thickness), x, y + thickness / 2, x + width, y + thickness / 2);
     }
 
-    /// <summary>Items stacked top to bottom; each item may flow onto the next page.</summary>
-    internal sealed class ColumnElement : Element
+    /// <summary>An element made of blocks stacked top to bottom; measured and drawn through its flow.</summary>
+    internal abstract class FlowElement : Element
     {
-        internal List<Slot> Items { get; } = [];
-        internal float Spacing { get; set; }
-
         internal override float Measure(Canvas canvas, float width) => Flow(canvas, width).Sum(block => block.Height);
 
         internal override void Draw(Canvas canvas, float x, float y, float width)
@@ -221,6 +218,13 @@ namespace QuestPDF
                 y += block.Height;
             }
         }
+    }
+
+    /// <summary>Items stacked top to bottom; each item may flow onto the next page.</summary>
+    internal sealed class ColumnElement : FlowElement
+    {
+        internal List<Slot> Items { get; } = [];
+        internal float Spacing { get; set; }
 
         internal override List<Block> Flow(Canvas canvas, float width)
         {
@@ -268,22 +272,11 @@ namespace QuestPDF
     }
 
     /// <summary>A grid of cells in relative column widths; rows flow across pages under a repeated header.</summary>
-    internal sealed class TableElement : Element
+    internal sealed class TableElement : FlowElement
     {
         internal List<float> ColumnWeights { get; } = [];
         internal List<Slot> HeaderCells { get; } = [];
         internal List<Slot> Cells { get; } = [];
-
-        internal override float Measure(Canvas canvas, float width) => Flow(canvas, width).Sum(block => block.Height);
-
-        internal override void Draw(Canvas canvas, float x, float y, float width)
-        {
-            foreach (var block in Flow(canvas, width))
-            {
-                block.Draw(canvas, x, y);
-                y += block.Height;
-            }
-        }
 
         internal override List<Block> Flow(Canvas canvas, float width)
         {

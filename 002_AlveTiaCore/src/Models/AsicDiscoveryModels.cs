@@ -204,20 +204,10 @@ public class AsicMinerActionResult
     public AsicFleetMinerState? Miner { get; set; }
 }
 
-/// <summary>One command for several miners.</summary>
-public class AsicMinerBulkActionRequest
+/// <summary>One command, with its values, for several miners.</summary>
+public class AsicMinerBulkActionRequest : AsicMinerActionRequest
 {
-    public string Command { get; set; } = string.Empty;
     public List<string> IpAddresses { get; set; } = [];
-    public double? PowerLimitWatts { get; set; }
-    public IEnumerable<AsicMinerPoolGroupConfig>? PoolGroups { get; set; }
-    public string? PresetName { get; set; }
-    public List<string>? PresetNames { get; set; }
-    public bool RestartAfterApply { get; set; }
-    public int? ThrottlePercent { get; set; }
-    public int? PoolId { get; set; }
-    public string? LogType { get; set; }
-    public string? SettingsRestoreBase64 { get; set; }
 }
 
 public class AsicMinerBulkActionResult

@@ -49,33 +49,13 @@ public sealed class BtcPricePollingService : BackgroundService
         await db.SaveChangesAsync(cancellationToken);
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
+        => PollingLoop.RunAsync(PollAsync, PollInterval, _logger, stoppingToken);
+
+    private TimeSpan PollInterval()
     {
-        while (!stoppingToken.IsCancellationRequested)
-        {
-            try
-            {
-                await PollAsync(stoppingToken);
-            }
-            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
-            {
-                _logger.LogError(ex, "BTC price poll failed.");
-            }
-
-            int minutes;
-            await using (var db = await _contextFactory.CreateDbContextAsync(stoppingToken))
-            {
-                minutes = await db.SiteSettings.AsNoTracking().OrderBy(s => s.Id).Select(s => s.BtcPricePollIntervalMinutes).FirstOrDefaultAsync(stoppingToken);
-            }
-
-            try
-            {
-                await Task.Delay(TimeSpan.FromMinutes(Math.Max(minutes, 1)), stoppingToken);
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-        }
+        using var db = _contextFactory.CreateDbContext();
+        var minutes = db.SiteSettings.AsNoTracking().OrderBy(s => s.Id).Select(s => s.BtcPricePollIntervalMinutes).FirstOrDefault();
+        return TimeSpan.FromMinutes(Math.Max(minutes, 1));
     }
 }

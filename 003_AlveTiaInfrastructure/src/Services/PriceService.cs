@@ -123,34 +123,15 @@ public sealed class PriceService : BackgroundService, IPriceService
         return PriceStatus.Normal;
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        while (!stoppingToken.IsCancellationRequested)
-        {
-            try
-            {
-                await PollAsync(stoppingToken);
-            }
-            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
-            {
-                _logger.LogError(ex, "Price poll failed.");
-                RecordFailure(DateTime.UtcNow);
-            }
-
-            var settings = LoadSettings();
-            var interval = settings?.PricingEnabled == true
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
+        => PollingLoop.RunAsync(
+            PollAsync,
+            () => LoadSettings() is { PricingEnabled: true } settings
                 ? TimeSpan.FromMinutes(Math.Max(settings.PricingPollIntervalMinutes, 0.5))
-                : s_disabledRecheck;
-            try
-            {
-                await Task.Delay(interval, stoppingToken);
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-        }
-    }
+                : s_disabledRecheck,
+            _logger,
+            stoppingToken,
+            () => RecordFailure(DateTime.UtcNow));
 
     /// <summary>
     /// The period until the next poll at the site's current load, paid at the price's absolute

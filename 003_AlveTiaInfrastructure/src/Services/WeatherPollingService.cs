@@ -56,27 +56,6 @@ public sealed class WeatherPollingService : BackgroundService
         await db.SaveChangesAsync(cancellationToken);
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        while (!stoppingToken.IsCancellationRequested)
-        {
-            try
-            {
-                await PollAsync(stoppingToken);
-            }
-            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
-            {
-                _logger.LogError(ex, "Weather poll failed.");
-            }
-
-            try
-            {
-                await Task.Delay(RefreshInterval, stoppingToken);
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-        }
-    }
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
+        => PollingLoop.RunAsync(PollAsync, () => RefreshInterval, _logger, stoppingToken);
 }

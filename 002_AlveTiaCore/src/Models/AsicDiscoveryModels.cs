@@ -251,7 +251,7 @@ public class AsicFleetMinerState
     public int MissedPollCount { get; set; }
     public AsicOperationError? LatestError { get; set; }
     public string? LatestErrorCode { get; set; }
-    public AsicMinerSnapshot? Snapshot { get; set; }
+    public AsicMinerSnapshot Snapshot { get; set; } = new();
     public string? CredentialProfileId { get; set; }
     public string MiningProfileCode { get; set; } = "BTC";
     public int? ZoneId { get; set; }

@@ -64,8 +64,7 @@ public partial class ApiService
     /// <summary>The age of a timestamp at nowUtc; unspecified kinds count as UTC, and a future time is age zero.</summary>
     internal static TimeSpan GetAge(DateTime nowUtc, DateTime timestamp)
     {
-        var utc = timestamp.Kind == DateTimeKind.Local ? timestamp.ToUniversalTime() : DateTime.SpecifyKind(timestamp, DateTimeKind.Utc);
-        var age = nowUtc - utc;
+        var age = nowUtc - ToUtc(timestamp)!.Value;
         return age < TimeSpan.Zero ? TimeSpan.Zero : age;
     }
 

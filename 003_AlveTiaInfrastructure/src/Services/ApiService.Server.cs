@@ -194,7 +194,7 @@ public partial class ApiService
         };
         return points is null
             ? Results.BadRequest("metric must be power, voltage or environment.")
-            : Results.Ok(points.Select(point => new { timestamp = DateTime.SpecifyKind(point.Timestamp, DateTimeKind.Utc), value = point.Value }));
+            : Results.Ok(Points(points));
     }
 
     /// <summary>The usage report of a range composed and written as csv (the period table), html, xlsx or pdf.</summary>
